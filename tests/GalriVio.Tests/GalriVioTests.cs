@@ -20,7 +20,7 @@ namespace GalriVio.Tests
         private class Run
         {
             public int ExitCode;
-            public string StdOut, StdErr;
+            public string StdErr;
         }
 
         // Runs the built GalriVio.exe with mono, as a user does.
@@ -31,7 +31,6 @@ namespace GalriVio.Tests
                 Arguments = "GalriVio.exe " + string.Join(" ", args.Select(a => "\"" + a + "\"")),
                 WorkingDirectory = OutputDir,
                 UseShellExecute = false,
-                RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
             if (eventLogFolder != null)
@@ -39,7 +38,6 @@ namespace GalriVio.Tests
             using (Process process = Process.Start(start))
             {
                 var run = new Run { StdErr = process.StandardError.ReadToEnd() };
-                run.StdOut = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 run.ExitCode = process.ExitCode;
                 return run;
